@@ -19,7 +19,7 @@ namespace MzMLDataReader
                 Title = "Select files",
                 Multiselect = true,
                 SupportMultiDottedExtensions = true,
-                Filter = "mzML files (*.mzML)|*.mzml"
+                Filter = "mzML files (*.mzML)|*.mzML"
             })
             {
                 return fileBrowser.ShowDialog(parent) == DialogResult.OK

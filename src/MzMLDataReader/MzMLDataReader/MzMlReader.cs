@@ -92,7 +92,7 @@ namespace MzMLDataReader
         {
             if (scanReader != null)
             {
-                while (scanReader.ReadToFollowing("spectrum"))
+                while (scanReader.IsStartElement("spectrum") || scanReader.ReadToFollowing("spectrum"))
                 {
                     ISingleBinScanData scan = ReadScan((XElement) XNode.ReadFrom(scanReader));
                     if (scan != null)
