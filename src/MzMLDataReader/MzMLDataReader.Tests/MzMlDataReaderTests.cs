@@ -64,9 +64,8 @@ namespace MzMLDataReader.Tests
         {
             var mz = new[] { 100.5f, 200.25f };
             var intensities = new[] { 7f, 8.5f };
-            var path = WriteFile(groups, indexed, Spectrum(0, groups, timeUnit, Array(mz, zlib, precision, "MS:1000514"),
-                Array(intensities, zlib, precision, "MS:1000515")) + Spectrum(1, groups, timeUnit,
-                Array(mz, zlib, precision, "MS:1000514"), Array(intensities, zlib, precision, "MS:1000515")));
+            var arrays = Array(mz, zlib, precision, "MS:1000514") + Array(intensities, zlib, precision, "MS:1000515");
+            var path = WriteFile(groups, indexed, Spectrum(0, groups, timeUnit, arrays) + Spectrum(1, groups, timeUnit, arrays));
             var scans = ReadAll(path);
             var time = timeUnit == "UO:0000031" ? TimeSpan.FromMinutes(2.5) : TimeSpan.FromSeconds(2.5);
             AssertScan(scans[0], 1, time, double.NaN, "Positive", "Centroided", mz, intensities);
@@ -87,7 +86,7 @@ namespace MzMLDataReader.Tests
             var intensities = Array(fault == "lengths" ? new[] { 1f } : new[] { 1f, 2f }, false, 32, "MS:1000515");
             var path = fault == "folder" ? Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "a.mzML")
                 : fault.StartsWith("<") ? Write(fault)
-                : WriteFile(false, false, Spectrum(0, false, fault.StartsWith("UO") ? fault : "UO:0000010", mz, intensities));
+                : WriteFile(false, false, Spectrum(0, false, fault.StartsWith("UO") ? fault : "UO:0000010", mz + intensities));
             Assert.Equal(message, Assert.Throws<InvalidOperationException>(() => ReadAll(path)).Message);
         }
 
@@ -137,14 +136,14 @@ namespace MzMLDataReader.Tests
                 + (zlib ? "<cvParam accession=\"MS:1000574\"/>" : "") + "<binary>" + Convert.ToBase64String(bytes) + "</binary></binaryDataArray>";
         }
 
-        private static string Spectrum(int index, bool groups, string timeUnit, string mzArray, string intensityArray)
+        private static string Spectrum(int index, bool groups, string timeUnit, string arrays)
         {
             var parameters = groups
                 ? "<referenceableParamGroupRef ref=\"ms1\"/>"
                 : "<cvParam accession=\"MS:1000579\"/><cvParam accession=\"MS:1000130\"/><cvParam accession=\"MS:1000127\"/>";
             return "<spectrum index=\"" + index + "\" id=\"s" + index + "\">" + parameters
                 + "<scanList><scan><cvParam accession=\"MS:1000016\" value=\"2.5\" unitAccession=\"" + timeUnit + "\"/></scan></scanList>"
-                + "<binaryDataArrayList>" + mzArray + intensityArray + "</binaryDataArrayList></spectrum>";
+                + "<binaryDataArrayList>" + arrays + "</binaryDataArrayList></spectrum>";
         }
 
         private static string WriteFile(bool groups, bool indexed, string spectra)
