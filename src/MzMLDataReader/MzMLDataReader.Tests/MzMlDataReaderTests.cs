@@ -31,7 +31,7 @@ namespace MzMLDataReader.Tests
         [Fact]
         public void ChooseSamplesImportsEachPath()
         {
-            var files = dataReader.ChooseSamples(new[] { "a.mzML", "b.mzML" }).ToList();
+            var files = dataReader.ChooseSamples(new[] { "a.mzML", "b.mzML" });
             Assert.Equal(new[] { "a.mzML", "b.mzML" }, files.Select(f => f["FileName"]));
         }
 
