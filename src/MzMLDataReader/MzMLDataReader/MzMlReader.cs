@@ -293,11 +293,9 @@ namespace MzMLDataReader
 
         private static ScanParameters ReadParameterGroup(XElement groupNode)
         {
-            XName paramName = mzMlNameSpace + "cvParam";
-
             var parameters = new ScanParameters();
             parameters.Id = groupNode.RequiredAttribute("id").Value;
-            foreach (XElement cvParam in groupNode.Elements(paramName))
+            foreach (XElement cvParam in groupNode.Elements(cvParamName))
             {
                 switch (cvParam.RequiredAttribute("accession").Value)
                 {
