@@ -18,7 +18,7 @@ namespace MzMLDataReader
     {
         private static readonly XNamespace mzMlNameSpace = "http://psi.hupo.org/ms/mzml";
         private static readonly XName groupName = mzMlNameSpace + "referenceableParamGroup";
-        private static readonly XName parameterName = mzMlNameSpace + "referenceableParamGroupRef";
+        private static readonly XName groupReferenceName = mzMlNameSpace + "referenceableParamGroupRef";
         private static readonly XName scanListName = mzMlNameSpace + "scanList";
         private static readonly XName scanName = mzMlNameSpace + "scan";
         private static readonly XName cvParamName = mzMlNameSpace + "cvParam";
@@ -118,7 +118,7 @@ namespace MzMLDataReader
                 ScanParameters parameters;
                 if (scanParameters.Any())
                 {
-                    XAttribute refAttribute = spectrum.RequiredElement(parameterName).RequiredAttribute("ref");
+                    XAttribute refAttribute = spectrum.RequiredElement(groupReferenceName).RequiredAttribute("ref");
                     parameters = scanParameters[refAttribute.Value];
                 }
                 else
